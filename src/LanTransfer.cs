@@ -190,7 +190,7 @@ static class Protocol
 
     public static void Validate(string name, long size)
     {
-        if (string.IsNullOrWhiteSpace(name) || name.Length > 240 || name != Path.GetFileName(name) ||
+        if (string.IsNullOrWhiteSpace(name) || name.Length > 240 || name != Path.GetFileName(name) || name.Contains("\\") ||
             name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.EndsWith(".") || name.EndsWith(" ") || size < 0)
             throw new InvalidDataException("文件信息无效");
         string stem = name.Split('.')[0].ToUpperInvariant();

@@ -491,7 +491,7 @@ class MainWindow : Form
         TableLayoutPanel[] sequentialRows =
         {
             headerPanel, identityLayout, discoveryHeader,
-            target, transferTopLine, folderBar, statusBar
+            sendBar, transferTopLine, folderBar, statusBar
         };
         foreach (TableLayoutPanel row in sequentialRows)
         {
@@ -1248,3 +1248,50 @@ class MainWindow : Form
     }
 
     }
+
+static class Program
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        if (args.Length == 2 && args[0] == "--signal-restore-test")
+        {
+            MainWindow.RequestRestore(args[1]);
+            return 0;
+        }
+        if (args.Length > 0 && (args[0] == "--test" || args[0] == "--restore-test"))
+        {
+            try
+            {
+                if (args[0] == "--restore-test") Tests.RestoreFromDesktop();
+                else { Tests.Run(); Tests.Desktop(); }
+                return 0;
+            }
+            catch (Exception error) { Console.WriteLine("FAIL: " + error); return 1; }
+        }
+        bool startup = args.Contains("--startup");
+        bool first;
+        using (Mutex instance = new Mutex(true, @"Local\LanTransfer.SingleInstance", out first))
+        {
+            if (!first)
+            {
+                MainWindow.RequestRestore();
+                return 0;
+            }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            try
+            {
+                if (!LicenseGate.Ensure(startup)) return 0;
+            }
+            catch (InvalidOperationException error)
+            {
+                MessageBox.Show(error.Message, "飞桥互传", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 1;
+            }
+            Application.Run(new MainWindow(null, Protocol.Port, startup));
+        }
+        return 0;
+    }
+}
+

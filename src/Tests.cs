@@ -121,6 +121,7 @@ static class Tests {
         try { window.Shown += shown = async (s, e) => {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             try {
+                await Task.Yield();
                 window.Close();
                 FieldInfo trayField = typeof(MainWindow).GetField("tray", flags);
                 if (window.IsDisposed || window.Visible

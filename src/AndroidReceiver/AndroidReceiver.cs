@@ -169,6 +169,7 @@ internal static class LicenseGate
         catch (ManagementException) { }
         catch (System.Runtime.InteropServices.COMException) { }
         catch (UnauthorizedAccessException) { }
+        catch (NotImplementedException) { }
         if (parts.Length == 0)
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                                                                 RegistryView.Registry64))
