@@ -66,7 +66,7 @@ static class Tests {
         }
     }
 
-    static async Task TransferToSelf(MainWindow window, string source, bool isFolder, string expected) {
+    static async Task TransferToSelf(MainWindow window, string source, bool isFolder, string expected, bool accept = true) {
         const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
         ((Label)typeof(MainWindow).GetField("address", flags).GetValue(window)).Text = "127.0.0.1";
         typeof(MainWindow).GetField("displayName", flags).SetValue(window, "发送端自定义名称");
@@ -92,10 +92,17 @@ static class Tests {
             prompt.DrawToBitmap(promptImage, new Rectangle(0, 0, prompt.Width, prompt.Height));
             promptImage.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "incoming-preview.png"));
         }
-        AllControls(prompt).OfType<Button>().Single(button => button.Text == "接收").PerformClick();
+        AllControls(prompt).OfType<Button>().Single(button => button.Text == (accept ? "接收" : "拒绝")).PerformClick();
         Task completed = await Task.WhenAny(send, Task.Delay(10000));
         if (completed != send) throw new Exception("TCP transfer failed to complete");
         await send;
+        if (!accept) {
+            await Task.Delay(300);
+            string log = ((TextBox)typeof(MainWindow).GetField("log", flags).GetValue(window)).Text;
+            if (!log.Contains("发送失败：对方拒绝") || !log.Contains("已拒绝：" + Path.GetFileName(source)) || File.Exists(expected))
+                throw new Exception("Refused transfer must fail on the sender and save nothing: " + log);
+            return;
+        }
         if (isFolder ? !Directory.Exists(expected) : !File.Exists(expected))
             throw new Exception("Transferred file/folder missing");
         if (!isFolder && !File.ReadAllBytes(source).SequenceEqual(File.ReadAllBytes(expected)))
@@ -297,6 +304,16 @@ static class Tests {
                 if (File.ReadAllText(Path.Combine(selected, "发送文件夹", "内容.txt"))
                         != "TCP folder contents" || !Directory.Exists(Path.Combine(selected, "发送文件夹", "空子目录")))
                     throw new Exception("TCP folder contents differ");
+                File.WriteAllText(Path.Combine(settings, "refused.txt"), "refused");
+                await TransferToSelf(window, Path.Combine(settings, "refused.txt"), false, Path.Combine(selected, "refused.txt"), false);
+                Button logButton = AllControls(window).OfType<Button>().Single(b => b.Text == "传输日志");
+                TextBox logBox = (TextBox)typeof(MainWindow).GetField("log", flags).GetValue(window);
+                TableLayoutPanel layout = (TableLayoutPanel)typeof(MainWindow).GetField("mainLayout", flags).GetValue(window);
+                logButton.PerformClick();
+                if (!logBox.Visible || layout.RowStyles[6].Height != 100) throw new Exception("Transfer log must show");
+                logButton.PerformClick();
+                if (logBox.Visible || layout.RowStyles[6].Height != 0) throw new Exception("Transfer log must hide again");
+                Console.WriteLine("PASS: refused transfer saves nothing, transfer log shows and hides");
                 foreach (Button button in AllControls(window).OfType<Button>().Where(
                     b => b.Text == "发送文件" || b.Text == "发送文件夹" || b.Text == "传输日志")) {
                     if (button.Bottom > button.Parent.ClientSize.Height || button.Top < 0)
