@@ -1294,4 +1294,3 @@ static class Program
         return 0;
     }
 }
-
