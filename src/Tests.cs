@@ -287,12 +287,11 @@ static class Tests {
                 Console.WriteLine("PASS: computer rename, system name preservation, persistent local aliases and restore original name");
                 using (UdpClient renameSender = new UdpClient())
                 {
-                    byte[] data = Encoding.UTF8.GetBytes("LANFILE1|" + 1.ToString("x32") + "|已改名电脑|PC1");
+                    byte[] data = Encoding.UTF8.GetBytes("LANFILE1|" + 99.ToString("x32") + "|测试电脑99已改名|PC99");
                     renameSender.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, testPort));
                 }
                 await Task.Delay(1200);
-                Peer[] updated = cards.Peers;
-                if (!updated.Any(peer => peer.Name == "已改名电脑"))
+                if (!cards.Controls.OfType<PeerCard>().Any(card => card.Peer.Name == "测试电脑99已改名"))
                     throw new Exception("Rename did not update UI");
                 if (!AllControls(window).OfType<Button>().Any(b => b.Text == "发送文件夹"))
                     throw new Exception("Send folder button missing");

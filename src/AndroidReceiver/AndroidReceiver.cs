@@ -103,6 +103,7 @@ internal class PeerCardGrid : FlowLayoutPanel
         }
         foreach (PeerCard c in Controls.OfType<PeerCard>())
         {
+            c.Peer = peers.First(p => p.Id == c.Peer.Id);
             c.Selected = c.Peer.Id == selectedId;
             c.Text = c.Peer.Name;
             c.AccessibleName = c.Peer.Name + "，" + c.Peer.IP;
