@@ -227,7 +227,7 @@ static class Protocol
             while (true)
             {
                 try { File.Move(partial, target); return target; }
-                catch (IOException) when (File.Exists(target))
+                catch (IOException) when (File.Exists(target) || Directory.Exists(target))
                 { target = Path.Combine(folder, Path.GetFileNameWithoutExtension(name) + " (" + copy++ + ")" + Path.GetExtension(name)); }
             }
         }

@@ -511,7 +511,8 @@ class MainWindow : Form
         selectedPeerId = peer.Id;
         address.Text = peer.IP;
         recipientLabel.Text = peer.Name;
-        peers.SetPeers(directory.Snapshot(DateTime.UtcNow).Select(DisplayPeer).ToArray(), selectedPeerId);
+        peers.SetPeers(directory.Snapshot(DateTime.UtcNow).Select(DisplayPeer)
+            .OrderBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase).ToArray(), selectedPeerId);
     }
     private void HideToTray()
     {
@@ -1172,11 +1173,11 @@ class MainWindow : Form
 
     private async Task SendPath(string source, bool isFolder)
     {
-        IPAddress ip = IPAddress.Parse(address.Text);
         string senderName = displayName;
         send.Enabled = false; sendFolder.Enabled = false;
         try
         {
+            IPAddress ip = IPAddress.Parse(address.Text);
             await Task.Run((Action)delegate {
                 string temporary = null;
                 try

@@ -308,11 +308,18 @@ static class Tests {
                 Button logButton = AllControls(window).OfType<Button>().Single(b => b.Text == "传输日志");
                 TextBox logBox = (TextBox)typeof(MainWindow).GetField("log", flags).GetValue(window);
                 TableLayoutPanel layout = (TableLayoutPanel)typeof(MainWindow).GetField("mainLayout", flags).GetValue(window);
+                int failures = logBox.Text.Split(new[] { "发送失败" }, StringSplitOptions.None).Length;
+                ((Label)typeof(MainWindow).GetField("address", flags).GetValue(window)).Text = "IP 自动获取，仅供查看";
+                await (Task)typeof(MainWindow).GetMethod("SendPath", flags).Invoke(window, new object[] { source, false });
+                await Task.Delay(300);
+                if (logBox.Text.Split(new[] { "发送失败" }, StringSplitOptions.None).Length != failures + 1
+                    || !AllControls(window).OfType<Button>().Single(b => b.Text == "发送文件").Enabled)
+                    throw new Exception("Sending once the computer has gone offline must fail with a message");
                 logButton.PerformClick();
                 if (!logBox.Visible || layout.RowStyles[6].Height != 100) throw new Exception("Transfer log must show");
                 logButton.PerformClick();
                 if (logBox.Visible || layout.RowStyles[6].Height != 0) throw new Exception("Transfer log must hide again");
-                Console.WriteLine("PASS: refused transfer saves nothing, transfer log shows and hides");
+                Console.WriteLine("PASS: refused transfer saves nothing, send to a computer gone offline fails, transfer log shows and hides");
                 foreach (Button button in AllControls(window).OfType<Button>().Where(
                     b => b.Text == "发送文件" || b.Text == "发送文件夹" || b.Text == "传输日志")) {
                     if (button.Bottom > button.Parent.ClientSize.Height || button.Top < 0)
@@ -333,7 +340,11 @@ static class Tests {
                 typeof(MainWindow).GetMethod("UpdateIdentity", flags).Invoke(window, null);
                 typeof(MainWindow).GetField("listDirty", flags).SetValue(window, true);
                 typeof(MainWindow).GetMethod("RefreshPeers", flags).Invoke(window, null);
+                alias.Invoke(window, new object[] { 201.ToString("x32"), "会计电脑" });
                 cards.Controls.OfType<PeerCard>().Single(card => card.Peer.Name == "设计室电脑").PerformClick();
+                string[] cardNames = cards.Controls.OfType<PeerCard>().Select(card => card.Peer.Name).ToArray();
+                if (cardNames[0] != "会计电脑" || !cardNames.SequenceEqual(cardNames.OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)))
+                    throw new Exception("Clicking a card must keep the cards in display-name order: " + string.Join(",", cardNames));
                 ((Label)typeof(MainWindow).GetField("receiveLabel", flags).GetValue(window)).Text =
                     "接收位置：D:\\收到的文件";
                 ((Label)typeof(MainWindow).GetField("transferLabel", flags).GetValue(window)).Text =
@@ -347,7 +358,7 @@ static class Tests {
                 { network.DrawToBitmap(networkImage, new Rectangle(0,0,network.Width,network.Height));
                   networkImage.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "network-preview.png")); }
                 network.Close();
-                Console.WriteLine("PASS: tray close/restore/exit, sender-name notification, hidden receive confirmation, actual TCP file and folder transfer, saved receive folder, computer-only UI, UDP discovery, 100-row list");
+                Console.WriteLine("PASS: tray close/restore/exit, sender-name notification, hidden receive confirmation, actual TCP file and folder transfer, saved receive folder, computer-only UI, UDP discovery, 100-row list, cards stay in display-name order when one is clicked");
             } catch (Exception ex) { failure = ex; }
             finally {
                 window.GetType().GetMethod("ExitApplication", flags).Invoke(window, null);
@@ -412,6 +423,10 @@ static class Tests {
                     n => { });
                 if (first == source || Protocol.Hash(first) != hash) throw new Exception("Transfer/collision failed");
             }
+            Directory.CreateDirectory(Path.Combine(test, "资料"));
+            using (BinaryReader r = new BinaryReader(new MemoryStream(payload)))
+                if (Protocol.Receive(r, test, "资料", payload.Length, hash, n => { }) != Path.Combine(test, "资料 (1)"))
+                    throw new Exception("A file named like an existing folder must be saved under a new name");
             bool rejected = false;
             try { using (BinaryReader r = new BinaryReader(new MemoryStream(payload)))
                 Protocol.Receive(r, test, "broken.txt", payload.Length, new string('0', 64),
@@ -425,6 +440,6 @@ static class Tests {
             catch (EndOfStreamException) { cleaned = true; }
             if (!cleaned || Directory.GetFiles(test, "*.part").Length != 0) throw new Exception("Cleanup failed");
         } finally { Directory.Delete(test, true); }
-        Console.WriteLine("PASS: unsafe filenames, binary transfer, collision, checksum rejection, interrupted transfer cleanup");
+        Console.WriteLine("PASS: unsafe filenames, binary transfer, collision with a file or folder, checksum rejection, interrupted transfer cleanup");
     }
 }
