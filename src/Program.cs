@@ -511,8 +511,7 @@ class MainWindow : Form
         selectedPeerId = peer.Id;
         address.Text = peer.IP;
         recipientLabel.Text = peer.Name;
-        peers.SetPeers(directory.Snapshot(DateTime.UtcNow).Select(DisplayPeer)
-            .OrderBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase).ToArray(), selectedPeerId);
+        listDirty = true; RefreshPeers();
     }
     private void HideToTray()
     {
