@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using System.Collections.Generic;
 
 static class DeviceNames
@@ -98,7 +96,7 @@ static class Protocol
         string archive = Path.Combine(Path.GetTempPath(), "lan-send-" + Guid.NewGuid().ToString("N") + ".zip");
         try
         {
-            using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.Open(archive, System.IO.Compression.ZipArchiveMode.Create))
+            using (ZipArchive zip = ZipFile.Open(archive, ZipArchiveMode.Create))
             {
                 Stack<string> pending = new Stack<string>(); pending.Push(source);
                 while (pending.Count > 0)
@@ -113,7 +111,7 @@ static class Protocol
                         if (string.Equals(file, archive, StringComparison.OrdinalIgnoreCase)) continue;
                         if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0)
                             throw new IOException("暂不支持发送链接文件。");
-                        zip.CreateEntryFromFile(file, file.Substring(source.Length + 1).Replace('\\', '/'), System.IO.Compression.CompressionLevel.NoCompression);
+                        zip.CreateEntryFromFile(file, file.Substring(source.Length + 1).Replace('\\', '/'), CompressionLevel.NoCompression);
                     }
                     foreach (string child in Directory.GetDirectories(folder)) pending.Push(child);
                 }
@@ -131,7 +129,7 @@ static class Protocol
         Directory.CreateDirectory(staging);
         try
         {
-            using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(archive))
+            using (ZipArchive zip = ZipFile.OpenRead(archive))
             {
                 long expanded = 0;
                 foreach (var item in zip.Entries)

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
-using System.Management;
-using System.Media;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -16,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Timer = System.Windows.Forms.Timer;
 
 class MainWindow : Form
@@ -146,7 +141,7 @@ class MainWindow : Form
             .ToArray();
     }
 
-    public MainWindow(string settingsFolder = null, int port = 42631, bool startHidden = false,
+    public MainWindow(string settingsFolder = null, int port = Protocol.Port, bool startHidden = false,
                       string restoreSignalName = null)
     {
         this.port = port;
@@ -731,7 +726,7 @@ class MainWindow : Form
         value = Path.GetFullPath(value);
         Directory.CreateDirectory(value);
         string test = Path.Combine(value, ".lantransfer-write-test-" + Guid.NewGuid().ToString("N"));
-		using (FileStream probe = new FileStream(test, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1,
+        using (FileStream probe = new FileStream(test, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1,
                               FileOptions.DeleteOnClose))
         {
             probe.WriteByte(0);
@@ -931,11 +926,11 @@ class MainWindow : Form
                 {
                     try
                     {
-                        IPEndPoint e = new IPEndPoint(IPAddress.Any, 0);
-                        byte[] b = udp.Receive(ref e);
-                        if (b.Length > 512) continue;
-                        string message = Encoding.UTF8.GetString(b);
-                        string ip = e.Address.ToString();
+                        IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
+                        byte[] data = udp.Receive(ref remote);
+                        if (data.Length > 512) continue;
+                        string message = Encoding.UTF8.GetString(data);
+                        string ip = remote.Address.ToString();
                         UI(delegate {
                             if (directory.Update(message, ip, id, DateTime.UtcNow))
                             {
@@ -1054,8 +1049,6 @@ class MainWindow : Form
                     using (BinaryWriter writer = new BinaryWriter(stream, Encoding.UTF8, true))
                     {
                         Task<bool> decision = null;
-                        Action releaseDecision = null;
-                        Action releaseCurrentDecision = null;
                         int length = reader.ReadInt32();
                         if (length < 1 || length > 4096) throw new InvalidDataException("请求头无效");
                         byte[] headerBytes = reader.ReadBytes(length);
@@ -1088,8 +1081,7 @@ class MainWindow : Form
                                 decision = NotifyIncoming(sender, fields[1], kind, size, destination);
                             });
                             bool ok = decision.Wait(110000) && decision.Result;
-                            releaseDecision = delegate { ClearReceiveRequest(decision); };
-                            UI(releaseDecision);
+                            UI(delegate { ClearReceiveRequest(decision); });
                             writer.Write(ok);
                             writer.Flush();
                             if (!ok) { Log("已拒绝：" + fields[1]); return; }
@@ -1120,7 +1112,7 @@ class MainWindow : Form
                             Progress(size, size);
                             writer.Write(true); writer.Flush(); Log("接收完成：" + path);
                         }
-                        finally { Interlocked.Exchange(ref busy, 0); releaseCurrentDecision = delegate { ClearReceiveRequest(decision); }; UI(releaseCurrentDecision); }
+                        finally { Interlocked.Exchange(ref busy, 0); UI(delegate { ClearReceiveRequest(decision); }); }
                     }
                 }
                 catch (Exception error) { Log("接收失败：" + error.Message); }
@@ -1136,7 +1128,7 @@ class MainWindow : Form
             if (restoreTimer != null) restoreTimer.Dispose();
             if (restoreSignal != null) restoreSignal.Dispose();
             if (tray != null) tray.Dispose();
-			if (timer != null) timer.Dispose();
+            if (timer != null) timer.Dispose();
         }
         base.Dispose(disposing);
         if (disposing) appIcon.Dispose();
@@ -1177,7 +1169,7 @@ class MainWindow : Form
         try
         {
             IPAddress ip = IPAddress.Parse(address.Text);
-            await Task.Run((Action)delegate {
+            await Task.Run(delegate {
                 string temporary = null;
                 try
                 {
@@ -1246,8 +1238,7 @@ class MainWindow : Form
             if (!closing) { send.Enabled = true; sendFolder.Enabled = true; }
         }
     }
-
-    }
+}
 
 static class Program
 {
