@@ -22,10 +22,9 @@ static class Tests {
         listener.Stop();
         Exception failure = null;
         string signalName = "Local\\LanTransfer-Restore-Test-" + Guid.NewGuid().ToString("N");
-        EventHandler shown = null;
         MainWindow window = new MainWindow(settings, testPort, true, signalName);
         try {
-            window.Shown += shown = async (s, e) => {
+            window.Shown += async (s, e) => {
                 try {
                     for (int i = 0; i < 40 && window.Visible; i++)
                         await Task.Delay(50);
@@ -123,9 +122,8 @@ static class Tests {
         listener.Start();
         int testPort = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        EventHandler shown = null;
         MainWindow window = new MainWindow(settings, testPort, false, null);
-        try { window.Shown += shown = async (s, e) => {
+        try { window.Shown += async (s, e) => {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             try {
                 await Task.Yield();
@@ -165,7 +163,7 @@ static class Tests {
                     if (actionButton.Bottom > actionButton.Parent.ClientSize.Height)
                         throw new Exception("Settings button clipped");
                 AllControls(settingsForm).OfType<Button>().Single(button => button.Text == "保存设置").PerformClick();
-                using (MainWindow legacyIconWindow = new MainWindow(settings, 42631, false, null))
+                using (MainWindow legacyIconWindow = new MainWindow(settings, Protocol.Port, false, null))
                 using (Bitmap titleBitmap = legacyIconWindow.Icon.ToBitmap())
                 using (Icon icon = IconAssets.Load(0))
                 using (Bitmap iconBitmap = icon.ToBitmap()) {
@@ -202,7 +200,7 @@ static class Tests {
                 if (!rejected || (string)typeof(MainWindow).GetField("folder", flags)
                     .GetValue(window) != selected)
                     throw new Exception("Invalid receive folder must preserve previous setting");
-                using (MainWindow restored = new MainWindow(settings, 42631, false, null))
+                using (MainWindow restored = new MainWindow(settings, Protocol.Port, false, null))
                     if ((string)typeof(MainWindow).GetField("folder", flags).GetValue(restored) != selected)
                         throw new Exception("Receive folder not restored after restart");
                 byte[] payload = Encoding.UTF8.GetBytes("chosen folder test");
@@ -274,7 +272,7 @@ static class Tests {
                     item.SubItems[1].Text == "设计部电脑"
                     && item.SubItems[2].Text == aliasPeer.SystemName))
                     throw new Exception("Rename must update display name and preserve system name");
-                using (MainWindow restored = new MainWindow(settings, 42631, false, null))
+                using (MainWindow restored = new MainWindow(settings, Protocol.Port, false, null))
                 {
                     Peer stored = (Peer)typeof(MainWindow).GetMethod("DisplayPeer", flags)
                         .Invoke(restored, new object[] { aliasPeer });
